@@ -75,7 +75,7 @@ public partial class App : Application
 
         // With --quiet the removal goes ahead without confirmation.
         if (!quiet &&
-            MessageBox.Show($"Удалить «{BrandMetadata.ProductName}» из:\n{target}?",
+            MessageBox.Show($"Удалить «{InstallationService.ProductName}» из:\n{target}?",
                             "Удаление", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
         {
             Shutdown();

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             return true;
 
         if (MessageBox.Show(
-                $"«{BrandMetadata.ProductName}» сейчас запущен.\n\n" +
+                $"«{InstallationService.ProductName}» сейчас запущен.\n\n" +
                 "Установщик не может обновить запущенное приложение.\n\n" +
                 "«Да» — закрыть его автоматически и продолжить установку.\n" +
                 "«Нет» — я закрою вручную (установка будет отменена).",
