@@ -103,9 +103,13 @@ public partial class MainWindow : Window
                 break;
             case 1:
                 // If copies are still running or the user declines to close them, the wizard stays
-                // on step 1.
+                // on step 1. Next is disabled while the copies are being closed, so a second click
+                // cannot start a second install.
+                btnNext.IsEnabled = false;
                 if (await EnsureAppClosedAsync())
                     await RunInstallAsync();
+                else
+                    ShowStep(_step);
                 break;
             case 3:
                 // Autostart and launch are applied only after a successful install with a known

@@ -169,7 +169,7 @@ public class InstallationService
             // paths during extraction.
             var entries = zip.Entries
                 .Where(e => e.FullName.Replace('\\', '/').StartsWith(PayloadPrefix, StringComparison.Ordinal)
-                            && !e.FullName.EndsWith("/", StringComparison.Ordinal))
+                            && !e.FullName.Replace('\\', '/').EndsWith("/", StringComparison.Ordinal))
                 .ToList();
 
             // Returns before the target folder is created or any running copy is closed.
