@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Text.Json;
 using Microsoft.Win32;
 
 namespace RevitServerChecker.Installer.Services;
@@ -372,7 +371,7 @@ public class InstallationService
         // Запись в «Программы и компоненты».
         try
         {
-            using Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.CurrentUser
+            using RegistryKey? key = Registry.CurrentUser
                 .CreateSubKey(UninstallRegistryKey);
             // CreateSubKey under HKCU needs no elevation and opens the key if it already exists,
             // so a reinstall overwrites the values.
@@ -388,14 +387,14 @@ public class InstallationService
             key.SetValue("QuietUninstallString", $"\"{uninstallerPath}\" --uninstall --quiet");
             // With NoModify and NoRepair set to DWORD 1, Programs and Features hides the Modify
             // and Repair actions.
-            key.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
-            key.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
+            key.SetValue("NoModify", 1, RegistryValueKind.DWord);
+            key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 
             try
             {
                 // The version is read from the installed executable. If it is unreadable,
                 // DisplayVersion is simply left unset.
-                var ver = System.Diagnostics.FileVersionInfo.GetVersionInfo(installedExe);
+                var ver = FileVersionInfo.GetVersionInfo(installedExe);
                 if (!string.IsNullOrEmpty(ver.ProductVersion))
                     key.SetValue("DisplayVersion", ver.ProductVersion);
             }
@@ -418,14 +417,14 @@ public class InstallationService
         var log = new StringBuilder();
         try
         {
-            using Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.CurrentUser
+            using RegistryKey? key = Registry.CurrentUser
                 .OpenSubKey(RunKeyPath, writable: true);
             // A missing Run key is not created here; it is only logged.
             if (key is null) { log.AppendLine("autostart: Run key unavailable"); }
             else if (enabled)
             {
                 // Quoted so that a path with spaces is read as one command.
-                key.SetValue(RunValueName, "\"" + installedExe + "\"", Microsoft.Win32.RegistryValueKind.String);
+                key.SetValue(RunValueName, "\"" + installedExe + "\"", RegistryValueKind.String);
                 log.AppendLine($"autostart enabled → {installedExe}");
             }
             else
@@ -449,9 +448,9 @@ public class InstallationService
         {
             // The name has one-second resolution. Two logs written within the same second share a
             // file, and the later one replaces the earlier.
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
+            string path = Path.Combine(Path.GetTempPath(),
                 $"RevitServerChecker-install-{DateTime.Now:yyyyMMdd-HHmmss}.log");
-            System.IO.File.WriteAllText(path, content, System.Text.Encoding.UTF8);
+            File.WriteAllText(path, content, Encoding.UTF8);
         }
         catch { /* лог не обязателен */ }
     }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Microsoft.Win32;
 
 namespace RevitServerChecker.Installer.Services;
@@ -24,7 +25,7 @@ public class UninstallationService
     /// </summary>
     public UninstallResult Uninstall(string installDir, IProgress<InstallProgress>? progress = null)
     {
-        var log = new System.Text.StringBuilder();
+        var log = new StringBuilder();
         try
         {
             progress?.Report(new InstallProgress(0, "Закрытие приложения…"));
@@ -74,7 +75,7 @@ public class UninstallationService
         }
     }
 
-    private static void DeleteShortcuts(System.Text.StringBuilder log)
+    private static void DeleteShortcuts(StringBuilder log)
     {
         string startMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -91,7 +92,7 @@ public class UninstallationService
         }
     }
 
-    private static void RemoveAutostart(System.Text.StringBuilder log)
+    private static void RemoveAutostart(StringBuilder log)
     {
         try
         {
@@ -109,7 +110,7 @@ public class UninstallationService
         catch (Exception ex) { log.AppendLine($"autostart skip: {ex.Message}"); }
     }
 
-    private static void RemoveRegistry(System.Text.StringBuilder log)
+    private static void RemoveRegistry(StringBuilder log)
     {
         try
         {
@@ -120,7 +121,7 @@ public class UninstallationService
         catch (Exception ex) { log.AppendLine($"registry skip: {ex.Message}"); }
     }
 
-    private static bool DeleteInstallDir(string installDir, System.Text.StringBuilder log)
+    private static bool DeleteInstallDir(string installDir, StringBuilder log)
     {
         try
         {
@@ -143,9 +144,9 @@ public class UninstallationService
     {
         try
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
+            string path = Path.Combine(Path.GetTempPath(),
                 $"RevitServerChecker-uninstall-{DateTime.Now:yyyyMMdd-HHmmss}.log");
-            System.IO.File.WriteAllText(path, content, System.Text.Encoding.UTF8);
+            File.WriteAllText(path, content, Encoding.UTF8);
         }
         catch { /* лог не обязателен */ }
     }
