@@ -28,11 +28,11 @@ internal static class ShellNotify
             // Failures such as a missing entry point are only logged and never stop install or
             // uninstall.
             SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, 0, 0);
-            log.AppendLine("[FIX] shell notified: SHCNE_ASSOCCHANGED (обновление кэша иконок)");
+            log.AppendLine("shell notified: SHCNE_ASSOCCHANGED (обновление кэша иконок)");
         }
         catch (Exception ex)
         {
-            log.AppendLine($"[FIX] shell notify failed: {ex.GetType().Name}: {ex.Message}");
+            log.AppendLine($"shell notify failed: {ex.GetType().Name}: {ex.Message}");
         }
     }
 }
